@@ -1,0 +1,8 @@
+namespace Priveren.Web.Mail
+{
+    public interface IAddress
+    {
+        string DisplayName { get; set; }
+        string EmailAddress { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Priveren.Web.Mail
+{
+    public interface IPhoneNumber
+    {
+        int Id { get; }
+        string Name { get; set; }
+        string Number { get; set; }
+    }
+}
