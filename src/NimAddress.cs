@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Runtime.Serialization;
 using System.Security;
 using IMailAPI_NET;
-using HBDK=Hunny.Base.DomKit;
 using Hunny.Mime;
 using Hunny.Mail;
 using Hunny.Base;

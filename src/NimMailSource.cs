@@ -122,7 +122,7 @@ namespace Priveren.Web.Mail
                     // Directories are the only folders that may have children; plain mailboxes are
                     // created with Noinferiors set.
                     NimFolder mf =
-                        new NimFolder(_user, remote, Utility.DecodeModBase64Text(remote), '/',
+                        new NimFolder(_user, remote, decodeResponse(remote), '/',
                                       box.IsDirectory == false ? true : false);
                     mf.Mailbox = box;
                     folders.Add(mf);

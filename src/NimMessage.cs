@@ -9,6 +9,7 @@ using Priveren.Web.Common;
 using Hunny.Mime;
 using Hunny.Base;
 using IMailAPI_NET;
+using DateTime = System.DateTime;
 
 namespace Priveren.Web.Mail
 {

@@ -7,6 +7,7 @@ using Hunny.Base;
 using Hunny.Mail;
 using Hunny.Mime;
 using IMailAPI_NET;
+using Mailbox = Hunny.Mime.Mailbox;
 using Priveren.Web.Common;
 
 namespace Priveren.Web.Mail

@@ -125,7 +125,7 @@ namespace Priveren.Web.Mail
 				cmd.CommandText = "select count(*) from Folders where Owner = ? and ItemTable = 'Contacts'";
 				cmd.Parameters.Clear();
 				cmd.Parameters.Add("Owner", userId);
-				if ((int)cmd.ExecuteScalar() == 0)
+				if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
 				{
 					// user has no contact folders, add a default contact folder
 					if (IsUsingAccess())
