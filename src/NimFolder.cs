@@ -385,8 +385,8 @@ namespace Priveren.Web.Mail
         //Pass in Flags supporting;  "\Seen,\Answered,\Flagged,\Deleted,\Answered,\Draft,\Recent,NoFlags"
         public void AppendMessage(string flags, string date, byte[] messageArray)
         {
-            // The raw bytes are read as ASCII, so any byte above 127 becomes '?'.
-            uint newMessageId = this._mailbox.AddMessage(new ASCIIEncoding().GetString(messageArray));
+            // The raw bytes are kept one char a byte, as GetMessageFromServer reads them back.
+            uint newMessageId = this._mailbox.AddMessage(Encoding.GetEncoding(28591).GetString(messageArray));
             // Flags must not be null, or UpdateMessage throws at the ToUpper call.
             this.UpdateMessage(newMessageId, null, flags);
         }
@@ -398,8 +398,9 @@ namespace Priveren.Web.Mail
             uint tmp = messageIndex;
 
             // Handle setting of message flags using NMU message flag setting code.
-            // This API will accept a comma seperated list of flags to be set/unset for the message.
-            string[] messageFlags = flags.ToUpper().Split(',');
+            // This API will accept a comma seperated list of flags to be set/unset for the message;
+            // the leading backslash of "\Seen" and the like is dropped before the names are compared.
+            string[] messageFlags = flags.ToUpper().Replace("\\", "").Split(',');
             foreach (string s in messageFlags)
             {
                 switch (s)

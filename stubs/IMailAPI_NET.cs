@@ -483,9 +483,29 @@ namespace IMailAPI_NET
             {
                 case "BODY": where = MbxFile.Body(text); break;
                 case "TEXT": where = text; break;
-                default: where = MbxFile.Header(text, key); break;
+                default: where = Decode(MbxFile.Header(text, key)); break;
             }
             return where.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>Header text with its RFC 2047 encoded words decoded, as a server searches it.</summary>
+        private static string Decode(string header)
+        {
+            return Regex.Replace(Regex.Replace(header, @"(\?=)\s+(=\?)", "$1$2"), @"=\?([^?]+)\?([BbQq])\?([^?]*)\?=", m =>
+            {
+                try
+                {
+                    byte[] bytes = m.Groups[2].Value.ToUpperInvariant() == "B"
+                        ? Convert.FromBase64String(m.Groups[3].Value)
+                        : MbxFile.Latin1.GetBytes(Regex.Replace(m.Groups[3].Value.Replace('_', ' '), "=([0-9A-Fa-f]{2})",
+                            h => ((char)Convert.ToByte(h.Groups[1].Value, 16)).ToString()));
+                    return Encoding.GetEncoding(m.Groups[1].Value).GetString(bytes);
+                }
+                catch (Exception)
+                {
+                    return m.Value;
+                }
+            });
         }
     }
 }
