@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the tests under Mono.
+# Makes the contact database (MariaDB, DSN WorkgroupShare), then builds the solution and runs the
+# tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
+src/db/setup.sh
 MONO_IOMAP=all dotnet test Priveren.Web.Mail.slnx

@@ -442,8 +442,8 @@ namespace Priveren.Web.Mail
 				connection.Open();
 				command = new OdbcCommand("select [ID] from Contacts where Folder = ? and FirstName = ? and LastName = ?", connection);
 				command.Parameters.Add("Folder", folderID);
-				command.Parameters.Add("FirstName", contact.FirstName);
-				command.Parameters.Add("LastName", contact.LastName);
+				command.Parameters.Add("FirstName", Utility.EncodeWord(contact.FirstName, "utf-8"));
+				command.Parameters.Add("LastName", Utility.EncodeWord(contact.LastName, "utf-8"));
 				object objectValue = command.ExecuteScalar();
 				if (objectValue != null)
 				{
@@ -544,6 +544,8 @@ namespace Priveren.Web.Mail
 				foreach( string cmd in cmdsrc)
 				{
 					command.CommandText = cmd;
+					// The last two queries take the user only: bind no more parameters than the text has.
+					if (command.Parameters.Count > cmd.Split('?').Length - 1) command.Parameters.RemoveAt(1);
 					reader = command.ExecuteReader(CommandBehavior.SingleResult);
 					while (reader.Read())
 					{

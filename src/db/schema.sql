@@ -1,0 +1,77 @@
+-- The WorkgroupShare contact database: the tables and columns the contact code uses.
+CREATE TABLE Users (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(1000),
+  LoginName VARCHAR(255),
+  WorkgroupShareUser BIT NOT NULL DEFAULT 0
+);
+CREATE TABLE GroupLinks (
+  `Group` INT NOT NULL,
+  `User` INT NOT NULL
+);
+CREATE TABLE Folders (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(1000),
+  Owner INT NOT NULL DEFAULT 0,
+  Parent INT NOT NULL DEFAULT 0,
+  ItemTable VARCHAR(50),
+  SystemFolder BIT NOT NULL DEFAULT 0,
+  InheritParentAccess BIT NOT NULL DEFAULT 0,
+  LastItemUpdate DATETIME
+);
+CREATE TABLE ACL (
+  Src INT NOT NULL,
+  SrcType INT NOT NULL,
+  Dst INT NOT NULL,
+  DstType INT NOT NULL,
+  AccessLevel INT NOT NULL DEFAULT 0
+);
+CREATE TABLE Contacts (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Owner INT NOT NULL DEFAULT 0,
+  Folder INT NOT NULL,
+  Created DATETIME(3),
+  Modified DATETIME,
+  Name VARCHAR(1000),
+  FileAs VARCHAR(1000),
+  FirstName VARCHAR(1000),
+  LastName VARCHAR(1000),
+  JobTitle VARCHAR(1000),
+  Company VARCHAR(1000),
+  Department VARCHAR(1000),
+  DistList BIT NOT NULL DEFAULT 0,
+  MessageClass VARCHAR(50)
+);
+CREATE TABLE Addresses (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(1000),
+  OwnerTable VARCHAR(50),
+  OwnerID INT NOT NULL,
+  Address1 VARCHAR(1000),
+  Town VARCHAR(1000),
+  County VARCHAR(1000),
+  Country VARCHAR(1000),
+  Postcode VARCHAR(1000)
+);
+CREATE TABLE PhoneNumbers (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(1000),
+  OwnerTable VARCHAR(50),
+  OwnerID INT NOT NULL,
+  Number VARCHAR(1000)
+);
+CREATE TABLE EmailAddresses (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(1000),
+  OwnerTable VARCHAR(50),
+  OwnerID INT NOT NULL,
+  Address VARCHAR(1000)
+);
+CREATE TABLE Recipients (
+  ID INT AUTO_INCREMENT PRIMARY KEY,
+  Created DATETIME(3),
+  Name VARCHAR(1000),
+  Address VARCHAR(1000),
+  OwnerTable VARCHAR(50),
+  OwnerID INT NOT NULL
+);
