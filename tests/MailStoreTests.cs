@@ -97,6 +97,7 @@ namespace Priveren.Web.Mail.Tests
             Assert.Equal("", plain["Flags"]);
             Assert.Equal("", plain["Attachments"]);
             Assert.Equal("Bob <bob@example.com>", plain["From"]);
+            Assert.Equal("Received", ds.Tables["MsgList"].Columns["Date"].Caption);
             Assert.Equal(name, HttpContext.Current.Session["MailboxName"]);
             Assert.NotNull(HttpContext.Current.Session["MessageList"]);
             ds = inbox.GetMessagesAsDataSet(name);

@@ -50,6 +50,7 @@ namespace Priveren.Web.Mail.Tests
         {
             _process.StandardInput.Close();
             if (!_process.WaitForExit(5000)) _process.Kill();
+            Directory.Delete(Received, true);
         }
     }
 
