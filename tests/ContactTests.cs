@@ -147,8 +147,10 @@ namespace Priveren.Web.Mail.Tests
             int bId = UserId(_user), fb = OwnFolder(b);
             WgsContactSource c = NewSource();
             int cId = UserId(_user), fc = OwnFolder(c);
+            WgsContactSource d = NewSource();
+            int dId = UserId(_user), fd = OwnFolder(d);
             WgsContactSource a = NewSource();
-            int aId = UserId(_user), group = aId + 1000000;
+            int aId = UserId(_user), group = aId + 1000000, groupOfD = aId + 2000000;
 
             int fbSub = (int)Sql("insert into Folders (Name, Owner, Parent, ItemTable, InheritParentAccess) values ('B sub', ?, ?, 'Contacts', 1)", bId, fb);
             int fp = (int)Sql("insert into Folders (Name, Owner, ItemTable) values ('Public', 0, 'Contacts')");
@@ -158,18 +160,20 @@ namespace Priveren.Web.Mail.Tests
             Sql("insert into ACL (Src, SrcType, Dst, DstType, AccessLevel) values (?, 0, ?, 2, 3)", group, fb);
             Sql("insert into ACL (Src, SrcType, Dst, DstType, AccessLevel) values (?, 0, ?, 1, 1)", group, cId);
             Sql("insert into ACL (Src, SrcType, Dst, DstType, AccessLevel) values (?, 1, ?, 2, 4)", aId, fp);
+            Sql("insert into GroupLinks (`Group`, `User`) values (?, ?)", groupOfD, dId);
+            Sql("insert into ACL (Src, SrcType, Dst, DstType, AccessLevel) values (?, 1, ?, 0, 2)", aId, groupOfD);
 
             ArrayList folders = a.getFolders();
-            Assert.Equal(new[] { OwnFolder(a), fb, fc, fp, fbSub }, Array.ConvertAll(folders.ToArray(), f => ((IContactFolder)f).Id));
-            Assert.Equal(new[] { 4, 3, 1, 4, 3 }, Array.ConvertAll(folders.ToArray(), f => ((IContactFolder)f).AccessLevel));
-            Assert.Equal(new[] { 0, 0, 0, 0, fb }, Array.ConvertAll(folders.ToArray(), f => ((IContactFolder)f).Parent));
+            Assert.Equal(new[] { OwnFolder(a), fb, fd, fc, fp, fbSub }, Array.ConvertAll(folders.ToArray(), f => ((IContactFolder)f).Id));
+            Assert.Equal(new[] { 4, 3, 2, 1, 4, 3 }, Array.ConvertAll(folders.ToArray(), f => ((IContactFolder)f).AccessLevel));
+            Assert.Equal(new[] { 0, 0, 0, 0, 0, fb }, Array.ConvertAll(folders.ToArray(), f => ((IContactFolder)f).Parent));
             IContactFolder shared = (IContactFolder)folders[1];
             Assert.True(shared.Shared);
-            Assert.Equal(((IContactFolder)folders[4]).Owner, shared.Owner);
-            Assert.Equal("", ((IContactFolder)folders[3]).Owner);
+            Assert.Equal(((IContactFolder)folders[5]).Owner, shared.Owner);
+            Assert.Equal("", ((IContactFolder)folders[4]).Owner);
 
             ArrayList writeable = a.getWriteableFolders();
-            Assert.Equal(new[] { OwnFolder(a), fb, fp, fbSub }, Array.ConvertAll(writeable.ToArray(), f => ((IContactFolder)f).Id));
+            Assert.Equal(new[] { OwnFolder(a), fb, fd, fp, fbSub }, Array.ConvertAll(writeable.ToArray(), f => ((IContactFolder)f).Id));
             Assert.Same(writeable, HttpContext.Current.Session["contactFolders"]);
         }
 
