@@ -22,7 +22,7 @@ namespace Hunny.Mime
     {
         private ByteString _string = ByteString.Empty;
 
-        public virtual ByteString String
+        public ByteString String
         {
             get { return _string; }
             set { _string = value ?? ByteString.Empty; }

@@ -187,22 +187,20 @@ namespace IMailAPI_NET
             return Regex.IsMatch(text, @"^Content-Disposition:\s*attachment", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         }
 
-        internal static string HeaderBlock(string text)
-        {
-            Match end = Regex.Match(text, @"\r?\n\r?\n");
-            return end.Success ? text.Substring(0, end.Index) : text;
-        }
+        // The blank line between a message's header and its body.
+        private static readonly Regex BlankLine = new Regex(@"\r?\n\r?\n");
 
         internal static string Body(string text)
         {
-            Match end = Regex.Match(text, @"\r?\n\r?\n");
+            Match end = BlankLine.Match(text);
             return end.Success ? text.Substring(end.Index + end.Length) : string.Empty;
         }
 
         /// <summary>The unfolded value of the first header field of that name, or "".</summary>
         internal static string Header(string text, string name)
         {
-            string unfolded = Regex.Replace(HeaderBlock(text), @"\r?\n[ \t]", " ");
+            Match end = BlankLine.Match(text);
+            string unfolded = Regex.Replace(end.Success ? text.Substring(0, end.Index) : text, @"\r?\n[ \t]", " ");
             Match m = Regex.Match(unfolded, "^" + Regex.Escape(name) + @"[ \t]*:(.*)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             return m.Success ? m.Groups[1].Value.Trim() : string.Empty;
         }
