@@ -232,6 +232,7 @@ namespace Priveren.Web.Mail
 
         public void SendMessage(IMessage message)
         {
+            message.Send(_user);
         }
 
         public void DeleteFolder(string folderName)

@@ -131,7 +131,7 @@ namespace Priveren.Web.Mail.Tests
         {
             Login("s3cret", _server.PortRefusingCram);
             int before = _server.Count;
-            Compose().Send(_user);
+            MailSourceHelper.GetMailSource(_user).SendMessage(Compose());
             Assert.Equal("PLAIN:jane@example.com", _server.Message(before + 1)["login"]);
         }
 
