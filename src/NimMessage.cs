@@ -2531,7 +2531,7 @@ namespace Priveren.Web.Mail
 			// mailText
 			ByteString bsfText = new ByteString(sb.ToString());
 
-			if(mimeHeader.HasField("Content-Transfer-Encoding"))
+			if(!bIncludeHeader && mimeHeader.HasField("Content-Transfer-Encoding"))
 			{
 				string strEncoding = ((ByteString)(mimeHeader.ContentTransferEncoding.String)).ToString();
 				if(String.Compare(strEncoding, "base64", true) == 0)

@@ -53,6 +53,14 @@ namespace Priveren.Web.Mail.Tests
             Assert.Equal("application/pdf", pdf.ContentType);
             Assert.Equal(Web.Data("invoice.pdf"), msg.GetAttachment("2").Content);
             Assert.Equal(Web.Data("invoice.pdf"), NimMessage.GetRawMessageBodyPart(_user, "INBOX", 1, "2", ""));
+
+            // An attached message comes back as it was attached, its own base64 body not decoded.
+            inbox.AppendMessage("", "", Web.Data("forward.eml"));
+            string eml = Encoding.ASCII.GetString(Web.Data("forward.eml"));
+            int start = eml.IndexOf("\r\n\r\n", eml.IndexOf("message/rfc822")) + 4;
+            byte[] attached = Encoding.ASCII.GetBytes(eml.Substring(start, eml.IndexOf("\r\n--fwd--") - start));
+            Assert.Equal(attached, ((IAttachment)Assert.Single(inbox.GetMessage(2).Attachments)).Content);
+            Assert.Equal(attached, NimMessage.GetRawMessageBodyPart(_user, "INBOX", 2, "2", ""));
         }
 
         [Fact]
