@@ -114,8 +114,11 @@ namespace Priveren.Web.Mail.Tests
             IContact probe = source.createNewContact();
             probe.FirstName = changed.FirstName;
             probe.LastName = changed.LastName;
-            Assert.NotEqual(-1, source.getContact(probe, own.Id));
+            probe.EmailAddress = "zoe@new.example.com";
+            Assert.Equal(zoe.Id, source.getContact(probe, own.Id));
             probe.FirstName = "Nobody";
+            Assert.Equal(zoe.Id, source.getContact(probe, own.Id));
+            probe.EmailAddress = "nobody@example.com";
             Assert.Equal(-1, source.getContact(probe, own.Id));
 
             source.deleteContact(changed, own.Id);
