@@ -427,7 +427,9 @@ namespace IMailAPI_NET
             if (!MbxFile.Exists(targetPath))
                 throw new FileNotFoundException("No such mailbox", targetPath);
             MbxFile source = new MbxFile(sourcePath);
-            MbxFile target = new MbxFile(targetPath);
+            // The same folder (paths are case-blind, as on Windows) is one file: load it once.
+            bool same = string.Equals(Path.GetFullPath(IMailSystem.Native(sourcePath)), Path.GetFullPath(IMailSystem.Native(targetPath)), StringComparison.OrdinalIgnoreCase);
+            MbxFile target = same ? source : new MbxFile(targetPath);
             List<string> ids = new List<string>(uids.Split('|'));
             List<MbxEntry> picked = source.Messages.FindAll(m => ids.Contains(m.Uid.ToString()));
             foreach (MbxEntry m in picked)

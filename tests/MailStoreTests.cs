@@ -146,6 +146,8 @@ namespace Priveren.Web.Mail.Tests
             inbox.MoveMessage("Work/Sub", "2");
             Assert.Equal(1, inbox.Count);
             Assert.Equal(1, source.GetFolder("Work/Sub").UnreadCount);
+            source.GetFolder("Work/Sub").MoveMessage("Work/Sub", "1");
+            Assert.Equal(1, source.GetFolder("Work/Sub").UnreadCount);
 
             inbox.DeleteMessage("1");
             Assert.Equal(0, inbox.Count);
