@@ -448,6 +448,14 @@ namespace Priveren.Web.Mail
 				if (objectValue != null)
 				{
 					contactID = (int)objectValue;
+					command = new OdbcCommand("select [ID] from EmailAddresses where OwnerID = ? and Address = ? and [Name] = 'Email-1' and OwnerTable = 'Contacts'", connection);
+					command.Parameters.Add("OwnerID", contactID);
+					command.Parameters.Add("Address", contact.EmailAddress);
+					objectValue = command.ExecuteScalar();
+					if (objectValue != null)
+					{
+						contactID = (int)objectValue;
+					}
 				}
 				else
 				{
@@ -466,7 +474,7 @@ namespace Priveren.Web.Mail
 						objectValue = command.ExecuteScalar();
 						if (objectValue != null)
 						{
-							contactID = mycontact.Id;
+							contactID = (int)objectValue;
 							break;
 						}
 					}

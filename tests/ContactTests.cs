@@ -114,10 +114,12 @@ namespace Priveren.Web.Mail.Tests
             IContact probe = source.createNewContact();
             probe.FirstName = changed.FirstName;
             probe.LastName = changed.LastName;
+            Assert.Equal(zoe.Id, source.getContact(probe, own.Id));
+            int emailRow = (int)Sql("select ID from EmailAddresses where OwnerID = ? and Name = 'Email-1'", zoe.Id);
             probe.EmailAddress = "zoe@new.example.com";
-            Assert.Equal(zoe.Id, source.getContact(probe, own.Id));
+            Assert.Equal(emailRow, source.getContact(probe, own.Id));
             probe.FirstName = "Nobody";
-            Assert.Equal(zoe.Id, source.getContact(probe, own.Id));
+            Assert.Equal(emailRow, source.getContact(probe, own.Id));
             probe.EmailAddress = "nobody@example.com";
             Assert.Equal(-1, source.getContact(probe, own.Id));
 
