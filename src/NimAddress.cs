@@ -61,7 +61,9 @@ namespace Priveren.Web.Mail
 		{
 			// Trimming first means surrounding spaces never cause a rejection.
 			sAddress = sAddress.Trim();
-            Regex re = new Regex("((\"+.+\")|([\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~])|([\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]+([\\.\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]*)+[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]))+@+[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]+([\\.\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]*)+[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]");
+            // A run of address characters is matched once, as a whole (atomic group), so a string
+            // that fails does not retry every way of splitting the run.
+            Regex re = new Regex("((\"+.+\")|(?>[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]([\\.\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]*[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~])?))+@+[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]+([\\.\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]*)[\\w!#\\$%&'\\*\\+\\-\\/=\\?\\^_`\\{\\}\\|~]");
             System.Text.RegularExpressions.Match m = re.Match(sAddress);
             // Valid only when the first match covers the whole trimmed string; a partial match
             // inside a longer string is rejected.

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Priveren.Web.Mail.Tests
@@ -11,9 +12,19 @@ namespace Priveren.Web.Mail.Tests
         [InlineData("@example.com", false)]
         [InlineData("jane example.com", false)]
         [InlineData("jane@example.com, bob@example.com", false)]
+        [InlineData("\"Jane Doe\"@example.com", true)]
+        [InlineData("jane.@example.com", false)]
         public void ValidateAddressSpec(string address, bool valid)
         {
             Assert.Equal(valid, NimAddress.ValidateAddressSpec(address));
+        }
+
+        [Fact]
+        public void ValidateAddressSpecRejectsALongRunAtOnce()
+        {
+            Task<bool> check = Task.Run(() => NimAddress.ValidateAddressSpec(new string('a', 40) + "("));
+            Assert.True(check.Wait(5000));
+            Assert.False(check.Result);
         }
 
         [Fact]
