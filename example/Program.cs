@@ -34,7 +34,7 @@ public static class Program
         uint last = 0;
         foreach (DataRow row in inbox.GetMessagesAsDataSet(user.Name + "/INBOX").Tables["MsgList"].Rows)
         {
-            Console.WriteLine("  {0,4}  {1:yyyy-MM-dd HH:mm}  {2}  {3}", row["SeqNo"], row["Date"], row["From"], HttpUtility.HtmlDecode((string)row["Subject"]));
+            Console.WriteLine("  {0,4}  {1:yyyy-MM-dd HH:mm}  {2}  {3}", row["SeqNo"], row["Date"], HttpUtility.HtmlDecode((string)row["From"]), HttpUtility.HtmlDecode((string)row["Subject"]));
             last = Math.Max(last, (uint)row["SeqNo"]);
         }
 

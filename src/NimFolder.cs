@@ -16,9 +16,8 @@ using System.Data;
 namespace Priveren.Web.Mail
 {
     /// <summary>
-    /// Folder object kept in the web session; the custom serialization writes the subfolders, index
-    /// path and message DataSet but the deserializing constructor reads back only user, names,
-    /// delimiter, flags and sort settings.
+    /// Folder object kept in the web session; the custom serialization writes and reads back the
+    /// user, names, delimiter, flags, subfolders, index path, sort settings and message DataSet.
     /// </summary>
     [Serializable]
     public class NimFolder : IMailFolder, ISerializable, IDisposable
@@ -82,9 +81,7 @@ namespace Priveren.Web.Mail
 
 
         /// <summary>
-        /// Restores only the fields read here; the index path and message DataSet come back null
-        /// and the subfolder list is not created, so SubFolders and Dispose would meet a null list
-        /// until it is set.
+        /// Restores the fields written by GetObjectData.
         /// </summary>
         public NimFolder(SerializationInfo info, StreamingContext ctxt)
         {
@@ -93,6 +90,9 @@ namespace Priveren.Web.Mail
             _displayName = (String)info.GetString("DisplayName");
             _delimiter = (char)info.GetChar("Delimiter");
             _noinferiors = (bool)info.GetBoolean("Noinferiors");
+            _subFolders = (ArrayList)info.GetValue("SubFolders", typeof(ArrayList));
+            _messageIndexFile = info.GetString("MessageIndexFile");
+            _messageDs = (DataSet)info.GetValue("MessageDataset", typeof(DataSet));
             _sortColumn = (int)info.GetInt32("SortColumn");
             _sortDirection = (String)info.GetString("SortDirection");
         }
@@ -399,11 +399,12 @@ namespace Priveren.Web.Mail
 
             // Handle setting of message flags using NMU message flag setting code.
             // This API will accept a comma seperated list of flags to be set/unset for the message;
-            // the leading backslash of "\Seen" and the like is dropped before the names are compared.
+            // the leading backslash of "\Seen" and the like and the spaces around a name are dropped
+            // before the names are compared.
             string[] messageFlags = flags.ToUpper().Replace("\\", "").Split(',');
             foreach (string s in messageFlags)
             {
-                switch (s)
+                switch (s.Trim())
                 {
                     case "SEEN":
                         this._mailbox.SetMessageRead(tmp, true);
@@ -843,8 +844,8 @@ namespace Priveren.Web.Mail
 
         }
         /// <summary>
-        /// Decodes encoded header words, HTML encodes the subject and replaces the flag and
-        /// attachment text with icon markup. Any failure leaves the row partly edited without
+        /// Decodes encoded header words, HTML encodes To, From and the subject, and replaces the flag
+        /// and attachment text with icon markup. Any failure leaves the row partly edited without
         /// raising an error.
         /// </summary>
         private void TranslateForDisplay(DataRowView drv)
@@ -889,8 +890,9 @@ namespace Priveren.Web.Mail
                     }
                 }
 
-                // The subject is rendered as HTML, so it is encoded after decoding. To and From
-                // are not encoded here.
+                // To, From and the subject are rendered as HTML, so they are encoded after decoding.
+                drv[3] = HttpUtility.HtmlEncode(drv[3].ToString());
+                drv[4] = HttpUtility.HtmlEncode(drv[4].ToString());
                 drv[5] = HttpUtility.HtmlEncode(drv[5].ToString());
                 
                 // Convert IMAP flags into descriptive <IMG/> tags

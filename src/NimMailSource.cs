@@ -48,6 +48,9 @@ namespace Priveren.Web.Mail
         {
 			_user = (UserData)info.GetValue("User", typeof(UserData));
 			_folderArray = (ArrayList)info.GetValue("FolderArray", typeof(ArrayList));
+			_mbxCollection = new MailboxCollection(_user.Name, _user.Domain);
+			// The folders' mailboxes are not serialized, so the tree is loaded again on first use.
+			_folderArray.Clear();
         }
 
         public void GetObjectData(SerializationInfo info, StreamingContext ctxt)

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Data;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Web;
 using IMailAPI_NET;
 using Priveren.Web.Common;
@@ -56,6 +57,25 @@ namespace Priveren.Web.Mail.Tests
             Assert.Equal(bytes, source.TotalSize());
             Assert.Equal("Work/Sub", source.GetFolder("WORK/sub").Name);
             Assert.False(source.DoesFolderExist("Nope"));
+
+            // Read back as an out-of-process session keeps them.
+            IMailSource kept = (IMailSource)SessionCopy(source);
+            Assert.Equal(bytes, kept.TotalSize());
+            Assert.Equal(2, kept.GetFolder("INBOX").Count);
+            kept.RenameFolder("Sent", "Outbox");
+            kept.CreateFolder("Later");
+            Assert.Equal(new[] { "INBOX", "&AMk-t&AOk-", "Later", "Outbox", "Work" }, Names(kept.Folders));
+            NimFolder keptWork = (NimFolder)SessionCopy(work);
+            Assert.Equal(new[] { "Work/Sub" }, Names(keptWork.SubFolders));
+            keptWork.Dispose();
+        }
+
+        private static object SessionCopy(object value)
+        {
+            MemoryStream session = new MemoryStream();
+            new BinaryFormatter().Serialize(session, value);
+            session.Position = 0;
+            return new BinaryFormatter().Deserialize(session);
         }
 
         [Fact]
@@ -96,7 +116,7 @@ namespace Priveren.Web.Mail.Tests
             DataRow plain = ds.Tables["MsgList"].Rows.Find(1u);
             Assert.Equal("", plain["Flags"]);
             Assert.Equal("", plain["Attachments"]);
-            Assert.Equal("Bob <bob@example.com>", plain["From"]);
+            Assert.Equal("Bob &lt;bob@example.com&gt;", plain["From"]);
             Assert.Equal("Received", ds.Tables["MsgList"].Columns["Date"].Caption);
             Assert.Equal(name, HttpContext.Current.Session["MailboxName"]);
             Assert.NotNull(HttpContext.Current.Session["MessageList"]);
@@ -127,7 +147,7 @@ namespace Priveren.Web.Mail.Tests
             Assert.Equal(text.Substring(0, text.IndexOf("\r\n\r\n") + 2), ((NimMessage)sent.GetMessage(1)).Header);
             Assert.Equal("flagged", Flags(sent, 1));
 
-            sent.UpdateMessage(1, null, "\\Answered,\\Draft");
+            sent.UpdateMessage(1, null, "\\Answered, \\Draft");
             Assert.Equal("answered draft flagged", Flags(sent, 1));
             sent.UpdateMessage(1, null, "unread");
             Assert.Equal(1, sent.UnreadCount);
