@@ -4,4 +4,4 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 src/db/setup.sh
-MONO_IOMAP=all dotnet test Priveren.Web.Mail.slnx
+TZ=Asia/Tokyo MONO_IOMAP=all dotnet test Priveren.Web.Mail.slnx

@@ -578,6 +578,7 @@ namespace Priveren.Web.Mail
 			string strValue = msg.Value;
 			strValue = strValue.Replace("<", "&lt;");
 			strValue = strValue.Replace(">", "&gt;");
+			strValue = strValue.Replace("\"", "&quot;");
 
             strValue = strValue.Insert(0, "<pre>");
 
@@ -752,7 +753,8 @@ namespace Priveren.Web.Mail
 					part.Body.Message.Headers.String = new ByteString((part.Headers).ToString());
 					part.Body.Message.Headers.Parse();
 
-					MailText msg =  parseMemoText(_message);
+					// The attached message's text is the part's own body, as parseMemoText_Message reads it.
+					MailText msg =  new MailText(part.Body.String.ToString(), "US-ASCII");
 					part.Body.Message.Body.String = new ByteString(msg.Value);
 					part.Body.Message.Body.Parse();
 
@@ -779,7 +781,7 @@ namespace Priveren.Web.Mail
 				if(cid.Length == 0)
 				{
 					int tick = Environment.TickCount;
-					cid = tick.ToString();
+					cid = tick.ToString() + "-" + partreference;
 					bTickID = true;
 				}
 				// Remove '<' '>'
@@ -1103,6 +1105,9 @@ namespace Priveren.Web.Mail
 			{
 				StringBuilder frm = new StringBuilder("");
 
+				if(_from == null)
+					return "Unknown";
+
 				if(_from.DisplayName.Length > 0)
 				{
 					try
@@ -1113,6 +1118,7 @@ namespace Priveren.Web.Mail
 					{
 						frm.Append(_from.DisplayName);
 					}
+					frm.Append(" <");
 				}
 
 				try
@@ -1123,6 +1129,8 @@ namespace Priveren.Web.Mail
 				{
 					frm.Append(_from.EmailAddress);
 				}
+				if(_from.DisplayName.Length > 0)
+					frm.Append(">");
 
 				if(frm.Length > 0)
 				{
@@ -1174,6 +1182,7 @@ namespace Priveren.Web.Mail
 						{
 							frm.Append(addr.DisplayName);
 						}											
+						frm.Append(" <");
 					}
 
 					try
@@ -1184,6 +1193,8 @@ namespace Priveren.Web.Mail
 					{
 						frm.Append(addr.EmailAddress);
 					}
+					if(addr.DisplayName.Length > 0)
+						frm.Append(">");
 				}
 
 				if(frm.Length > 0)
@@ -1403,8 +1414,7 @@ namespace Priveren.Web.Mail
                                 }
                             }
 
-                           _body = bodytext;
-                            return _body;
+                            return bodytext;
                         }
                        
 					}
@@ -1459,6 +1469,7 @@ namespace Priveren.Web.Mail
 
 		private void BuildAddressList(ArrayList list, Hunny.Mime.AddressList addrList)
 		{
+			addrList.DeleteAllAddresses();
 			for(int i = 0; i < list.Count; i++)
 			{
 				IAddress addr = (IAddress)list[i];
@@ -1535,7 +1546,7 @@ namespace Priveren.Web.Mail
 			BuildAddressList(_cc, _entity.Headers.Cc);
 			BuildAddressList(_bcc, _entity.Headers.Bcc);
 			
-			_entity.Headers.Date.String = new ByteString(_date.ToString("r"));
+			_entity.Headers.Date.String = new ByteString(_date.ToUniversalTime().ToString("r"));
 			_entity.Headers.Date.Parse();
 
             _entity.Headers.FieldBody("Mime-Version").Text = new ByteString("1.0");
@@ -2109,7 +2120,7 @@ namespace Priveren.Web.Mail
 					switch(state)
 					{
 						case 0:
-							if(ch == '=')
+							if(ch == '=' && String.Compare(bodyPart.Encoding, "quoted-printable", true) == 0)
 							{
 								state = 1;
 								break;

@@ -29,15 +29,22 @@ namespace Priveren.Web.Mail
         }
 
         /// <summary>
-        /// Deletes every path handed out, then forgets them; a second call has nothing left to
-        /// delete.
+        /// Deletes every path handed out, but for files still in use, then forgets them; a second
+        /// call has nothing left to delete.
         /// </summary>
         public void Dispose()
         {
             for (int i = 0; i < _files.Count; i++)
             {
                 string s = (string) _files[i];
-                File.Delete(s);
+                try
+                {
+                    File.Delete(s);
+                }
+                catch (IOException)
+                {
+                    // A file still open or locked stays; the finalizer thread must not throw.
+                }
             }
             _files.Clear();
         }

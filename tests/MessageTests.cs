@@ -73,6 +73,16 @@ namespace Priveren.Web.Mail.Tests
                 + "Bring &lt;cake&gt; & tea.\r\n</pre>", msg.Body);
             Assert.False(msg.HasAttachments);
             Assert.Equal(new DateTime(2026, 12, 12, 14, 30, 0, DateTimeKind.Utc).ToLocalTime(), msg.Date);
+
+            // Two plain parts: a quote stays inside the link, an '=' that ends a line of text that is
+            // not quoted-printable stays, and reading one part first leaves the body whole.
+            inbox.AppendMessage("", "", Encoding.ASCII.GetBytes("From: bob@example.com\r\nContent-Type: multipart/mixed; boundary=b\r\n\r\n"
+                + "--b\r\n\r\nhttp://example.com/\"onclick=\"x\r\n--b\r\n\r\n1 + 1 =\r\n2\r\n--b--\r\n"));
+            NimMessage two = (NimMessage)inbox.GetMessage(2);
+            string link = "<pre><a href=\"http://example.com/&quot;onclick=&quot;x\" target=\"_blank\">http://example.com/&quot;onclick=&quot;x</a></pre>";
+            Assert.Equal("<pre>1 + 1 =\r\n2</pre>", two.GetBodyPartText("2"));
+            Assert.Equal(link, two.GetBodyPartText("1"));
+            Assert.Equal(link + "<pre>1 + 1 =\r\n2</pre>", two.Body);
         }
 
         [Fact]
@@ -89,6 +99,7 @@ namespace Priveren.Web.Mail.Tests
             msg.Body = "<p>Hallo <b>Welt</b> é</p>";
             msg.PlainText = "Hallo Welt é";
             msg.AddAttachment(new NimAttachment("résumé.pdf", "application/pdf", "", "") { Content = Web.Data("invoice.pdf") });
+            msg.Date = new DateTime(2026, 12, 13, 9, 30, 0, DateTimeKind.Local);
             byte[] content = msg.Content;
             Assert.Contains("Hallo Welt =E9", Encoding.ASCII.GetString(content));
 
@@ -99,11 +110,16 @@ namespace Priveren.Web.Mail.Tests
             Assert.Equal(new[] { "jane@example.com", "bob@example.com" }, Emails(back.To));
             Assert.Equal("Doe, Jane", ((IAddress)back.To[0]).DisplayName);
             Assert.Equal(new[] { "carol@example.com" }, Emails(back.Cc));
+            Assert.Equal(msg.Date, back.Date);
             Assert.Equal("Grüße aus Köln", back.Subject);
             Assert.Equal("<p>Hallo <b>Welt</b> é</p>", back.Body);
             IAttachment att = (IAttachment)Assert.Single(back.Attachments);
             Assert.Equal("résumé.pdf", Utility.DecodeText(att.FileName));
             Assert.Equal(Web.Data("invoice.pdf"), att.Content);
+            // Its content, read again, names each recipient once.
+            inbox.AppendMessage("", "", back.Content);
+            Assert.Equal(new[] { "jane@example.com", "bob@example.com" }, Emails(inbox.GetMessage(2).To));
+            Assert.Equal("Unknown", new NimMessage().FromAddress);
 
             NimMessage plain = new NimMessage { IsPlainText = true, Body = "Just text", Subject = "Plain" };
             plain.From = new NimAddress("jane@example.com");
@@ -112,7 +128,7 @@ namespace Priveren.Web.Mail.Tests
             Assert.Contains("Content-Type: text/plain", text);
             Assert.DoesNotContain("text/html", text);
             inbox.AppendMessage("", "", plain.Content);
-            Assert.Equal("<pre>Just text</pre>", inbox.GetMessage(2).Body);
+            Assert.Equal("<pre>Just text</pre>", inbox.GetMessage(3).Body);
         }
 
         [Fact]
