@@ -581,9 +581,8 @@ namespace Priveren.Web.Mail
 			if (recipients == null) recipients = new ArrayList();
 			foreach (WgsRecipient recipient in recipients)
 			{
-				// Match is case-insensitive; a recipient already marked for deletion does not
-				// match, so a new entry is added beside it.
-				if (String.Compare(recipient.address, emailAddress, true) == 0 && !recipient.delete)
+				// Match is case-insensitive; a recipient marked for deletion is kept again.
+				if (String.Compare(recipient.address, emailAddress, true) == 0)
 				{
 					recipient.delete = false;
 					return recipient;

@@ -448,6 +448,7 @@ namespace Priveren.Web.Mail
 				if (objectValue != null)
 				{
 					contactID = (int)objectValue;
+					command.Dispose();
 					command = new OdbcCommand("select [ID] from EmailAddresses where OwnerID = ? and Address = ? and [Name] = 'Email-1' and OwnerTable = 'Contacts'", connection);
 					command.Parameters.Add("OwnerID", contactID);
 					command.Parameters.Add("Address", contact.EmailAddress);
@@ -467,6 +468,7 @@ namespace Priveren.Web.Mail
 					{
 						IContact mycontact = (IContact) myContacts[i];
 
+						command.Dispose();
 						command = new OdbcCommand("select [ID] from EmailAddresses where OwnerID = ? and Address = ? and OwnerTable = 'Contacts' and [Name] = 'Email-1'", connection);
 						command.Parameters.Add("OwnerID", mycontact.Id);
 						command.Parameters.Add("Address", contact.EmailAddress);
@@ -1495,7 +1497,7 @@ namespace Priveren.Web.Mail
 						for (i = 0; i < strLine.Length && Char.IsWhiteSpace(strLine[i]); ++i);
 						if (strLine.IndexOf("<!--", i) == i)
 						{
-							i = 4;
+							i += 4;
 							int endIdx = strLine.IndexOf("-->", i);
 							if (endIdx > 0)
 							{
@@ -1557,7 +1559,7 @@ namespace Priveren.Web.Mail
 			if (System.IO.File.Exists(addressBook))
 			{
 				string strLine;
-				using (System.IO.StreamReader stream = new System.IO.StreamReader(addressBook, System.Text.Encoding.UTF7))
+				using (System.IO.StreamReader stream = new System.IO.StreamReader(addressBook, System.Text.Encoding.Default))
 				{
 					// Very crude xml parser.
 					while ((strLine = stream.ReadLine()) != null)
@@ -1566,7 +1568,7 @@ namespace Priveren.Web.Mail
 						for (i = 0; i < strLine.Length && Char.IsWhiteSpace(strLine[i]); ++i);
 						if (strLine.IndexOf("<!--", i) == i)
 						{
-							i = 4;
+							i += 4;
 							int endIdx = strLine.IndexOf("-->", i);
 							if (endIdx > 0)
 							{
