@@ -20,11 +20,11 @@ namespace Priveren.Web.Mail.Tests
         }
 
         [Fact]
-        public void ValidateAddressSpecRejectsALongRunAtOnce()
+        public async Task ValidateAddressSpecRejectsALongRunAtOnce()
         {
             Task<bool> check = Task.Run(() => NimAddress.ValidateAddressSpec(new string('a', 40) + "("));
-            Assert.True(check.Wait(5000));
-            Assert.False(check.Result);
+            Assert.Same(check, await Task.WhenAny(check, Task.Delay(5000)));
+            Assert.False(await check);
         }
 
         [Fact]
