@@ -753,8 +753,7 @@ namespace Priveren.Web.Mail
 					part.Body.Message.Headers.String = new ByteString((part.Headers).ToString());
 					part.Body.Message.Headers.Parse();
 
-					// The attached message's text is the part's own body, as parseMemoText_Message reads it.
-					MailText msg =  new MailText(part.Body.String.ToString(), "US-ASCII");
+					MailText msg =  parseMemoText(part);
 					part.Body.Message.Body.String = new ByteString(msg.Value);
 					part.Body.Message.Body.Parse();
 
@@ -1993,7 +1992,7 @@ namespace Priveren.Web.Mail
 			return bldr.ToByteString();
 		}
 
-		private static MailText parseMemoText(Hunny.Mime.Message aMessage)
+		private static MailText parseMemoText(Hunny.Mime.Entity aMessage)
 		{
 			MailText mailText = null;			
 			string mediaType = "text";
@@ -2375,7 +2374,7 @@ namespace Priveren.Web.Mail
 			return new MailText(retVal, bodyPart.Charset);
 		}
 
-		private static MailText parseMemoText_Message(Hunny.Mime.Message aMessage)
+		private static MailText parseMemoText_Message(Hunny.Mime.Entity aMessage)
 		{
 			MailText mailText;
 
@@ -2474,7 +2473,7 @@ namespace Priveren.Web.Mail
 			return  new MailText(sb.ToString(), "US-ASCII");	
 		}
 
-		private static MailText parseMemoText_Multipart(Hunny.Mime.Message aMessage)
+		private static MailText parseMemoText_Multipart(Hunny.Mime.Entity aMessage)
 		{
 			return parseMemoText_Multipart_Recursive(aMessage);
 		}
