@@ -28,10 +28,10 @@ namespace Priveren.Web.Mail
 		/// </summary>
 		public void Open(string sServer)
 		{
-			string		password = AppSettings.GetSetting("SmtpServer");
+			string		server = AppSettings.GetSetting("SmtpServer");
 			if (sServer.Length > 0)
 			{
-				password = sServer;
+				server = sServer;
 			}
 
 			int	iPort = 0;
@@ -40,7 +40,7 @@ namespace Priveren.Web.Mail
 			client = new SmtpClient();
 			try
 			{
-				client.Connect(password, iPort);
+				client.Connect(server, iPort);
 				if (client.ReplyCode != 220)
 					throw new ApplicationException(client.ReplyText);
 			}
@@ -48,10 +48,10 @@ namespace Priveren.Web.Mail
 			{
 				throw e;
 			}
-			client.Ehlo(password);
+			client.Ehlo(server);
 			// A 5xx reply to EHLO means extended SMTP is refused, so HELO is tried.
 			if (client.ReplyCode/100%10 == 5)
-				client.Helo(password);
+				client.Helo(server);
 			if (client.ReplyCode/100%10 != 2)
 				throw new ApplicationException(client.ReplyText);
 		}
@@ -122,7 +122,6 @@ namespace Priveren.Web.Mail
 			{
 				Mailbox to = (Mailbox)message.Headers.To.AddressAt(i);
 				string toEmailAddress = "";
-				string displayName = to.DisplayName;
 				string domain = to.Domain;
 				string localPart = to.LocalPart;
 				if (domain.Length > 0)
@@ -137,7 +136,6 @@ namespace Priveren.Web.Mail
 			{
 				Address address = message.Headers.Cc.AddressAt(i);
 				string toEmailAddress = "";
-				string displayName = ((Mailbox)address).DisplayName;
 				string domain = ((Mailbox)address).Domain;
 				string localPart = ((Mailbox)address).LocalPart;
 				if (domain.Length > 0) 
@@ -152,7 +150,6 @@ namespace Priveren.Web.Mail
 			{
 				Address address = message.Headers.Bcc.AddressAt(i);
 				string toEmailAddress = "";
-				string displayName = ((Mailbox)address).DisplayName;
 				string domain = ((Mailbox)address).Domain;
 				string localPart = ((Mailbox)address).LocalPart;
 				if (domain.Length > 0)
