@@ -27,7 +27,7 @@ namespace Priveren.Web.Mail
 		public NimAddress(string address)
 		{
             Hunny.Mime.Mailbox mbox = new Hunny.Mime.Mailbox(new Hunny.Base.ByteString(address));
-            ((Hunny.Mime.Node)mbox).Parse();
+            mbox.Parse();
             _displayname = mbox.DisplayName;
             // The address is rebuilt as local part, '@' and domain, so any display name or comment
             // in the input is kept only in the display name.
@@ -47,8 +47,8 @@ namespace Priveren.Web.Mail
 		public NimAddress(SerializationInfo info, StreamingContext ctxt)
 		{
 			// The keys must match those written in GetObjectData.
-			_displayname = (String)info.GetString("DisplayName");
-			_emailaddress = (String)info.GetString("EmailAddress");
+			_displayname = info.GetString("DisplayName");
+			_emailaddress = info.GetString("EmailAddress");
 		}
 
 		/// <summary>
@@ -145,7 +145,7 @@ namespace Priveren.Web.Mail
         public static ArrayList ParseAddressList(string addressList, string charset)
         {
             ArrayList arr = new ArrayList();
-            int index1 = 0;
+            int segmentStart = 0;
             char ch;
             bool inQuotes = false;
             for (int i = 0; i < addressList.Length; i++)
@@ -162,15 +162,15 @@ namespace Priveren.Web.Mail
                 {
                     if (!inQuotes)
                     {
-                        processAddress(addressList.Substring(index1, i - index1),
+                        processAddress(addressList.Substring(segmentStart, i - segmentStart),
                                        charset, arr);
-                        index1 = i + 1;
+                        segmentStart = i + 1;
                     }
                 }
             }
             // The text after the last separator is always processed, which also covers a list with
             // no separators at all.
-            processAddress(addressList.Substring(index1, addressList.Length - index1), charset, arr);
+            processAddress(addressList.Substring(segmentStart, addressList.Length - segmentStart), charset, arr);
             return arr;
         }
 

@@ -86,15 +86,15 @@ namespace Priveren.Web.Mail
         public NimFolder(SerializationInfo info, StreamingContext ctxt)
         {
             _user = (UserData)info.GetValue("User", typeof(UserData));
-            _name = (String)info.GetString("Name");
-            _displayName = (String)info.GetString("DisplayName");
-            _delimiter = (char)info.GetChar("Delimiter");
-            _noinferiors = (bool)info.GetBoolean("Noinferiors");
+            _name = info.GetString("Name");
+            _displayName = info.GetString("DisplayName");
+            _delimiter = info.GetChar("Delimiter");
+            _noinferiors = info.GetBoolean("Noinferiors");
             _subFolders = (ArrayList)info.GetValue("SubFolders", typeof(ArrayList));
             _messageIndexFile = info.GetString("MessageIndexFile");
             _messageDs = (DataSet)info.GetValue("MessageDataset", typeof(DataSet));
-            _sortColumn = (int)info.GetInt32("SortColumn");
-            _sortDirection = (String)info.GetString("SortDirection");
+            _sortColumn = info.GetInt32("SortColumn");
+            _sortDirection = info.GetString("SortDirection");
         }
 
         #region ISerializable Members
@@ -229,9 +229,8 @@ namespace Priveren.Web.Mail
         /// </summary>
         public IMessage GetMessage(uint messageIndex)
         {
-            NimMessage nim = null;
-                nim = new NimMessage(_user, _name, messageIndex);
-                nim.GetMessageFromServer();
+            NimMessage nim = new NimMessage(_user, _name, messageIndex);
+            nim.GetMessageFromServer();
 
             return nim; 
         }
@@ -395,8 +394,6 @@ namespace Priveren.Web.Mail
         //Pass in Flags supporting;  "\Seen,\Answered,\Flagged,\Deleted,\Answered,\Draft,\Recent,NoFlags"
         public void UpdateMessage(uint messageIndex, string name, string flags)
         {
-            uint tmp = messageIndex;
-
             // Handle setting of message flags using NMU message flag setting code.
             // This API will accept a comma seperated list of flags to be set/unset for the message;
             // the leading backslash of "\Seen" and the like and the spaces around a name are dropped
@@ -407,19 +404,19 @@ namespace Priveren.Web.Mail
                 switch (s.Trim())
                 {
                     case "SEEN":
-                        this._mailbox.SetMessageRead(tmp, true);
+                        this._mailbox.SetMessageRead(messageIndex, true);
                         break;
                     case "ANSWERED":
-                        this._mailbox.SetMessageAnswered(tmp, true);
+                        this._mailbox.SetMessageAnswered(messageIndex, true);
                         break;
                     case "FLAGGED":
-                        this._mailbox.SetMessageFlagged(tmp, true);
+                        this._mailbox.SetMessageFlagged(messageIndex, true);
                         break;
                     case "DRAFT":
-                        this._mailbox.SetMessageDraft(tmp, true);
+                        this._mailbox.SetMessageDraft(messageIndex, true);
                         break;
                     case "UNREAD":
-                        this._mailbox.SetMessageRead(tmp, false);
+                        this._mailbox.SetMessageRead(messageIndex, false);
                         break;
                 }
             }
@@ -899,7 +896,7 @@ namespace Priveren.Web.Mail
                 string flags = drv[1].ToString().ToLower();
 
                 string sFlag = string.Empty;
-                string sFlag1 = string.Empty;
+                string sPaperclip = string.Empty;
 
                 // Plain substring tests on the lowercased text, so "unread" and similar words
                 // match anywhere in the flags string.
@@ -919,10 +916,10 @@ namespace Priveren.Web.Mail
                 // becomes empty.
                 if (drv[2].ToString().ToLower().IndexOf("attachment") != -1)
                 {
-                        sFlag1 = "<img src='images/msglistflagicons/paperclip.gif' border=0>";
+                        sPaperclip = "<img src='images/msglistflagicons/paperclip.gif' border=0>";
                 }
                 // Convert Content-Type into paperclip icons
-                drv[2] = sFlag1;
+                drv[2] = sPaperclip;
                 
                 drv.EndEdit();
             }
@@ -953,13 +950,12 @@ namespace Priveren.Web.Mail
             StringBuilder mbxPath = new StringBuilder("");
             // Only the exact upper case "INBOX" maps to main.mbx, unlike TranslateInbox, which
             // ignores case.
-            mbxPath.AppendFormat("{0}\\{1}.mbx", udUser.TopDirectory, (mailbox.CompareTo("INBOX") == 0 ? "main" : mailbox.ToString()));
+            mbxPath.AppendFormat("{0}\\{1}.mbx", udUser.TopDirectory, (mailbox.CompareTo("INBOX") == 0 ? "main" : mailbox));
 
             
             _messageDs = new System.Data.DataSet();
 
-            string sSearchFile = string.Empty;
-            sSearchFile = udUser.TopDirectory + "\\" + sSearchFileName;
+            string sSearchFile = udUser.TopDirectory + "\\" + sSearchFileName;
 
             // Both the mailbox and the search output file must resolve inside the user's top
             // directory.

@@ -26,7 +26,7 @@ namespace Priveren.Web.Mail
 
         public NimMailSource(IMailAPI_NET.UserData udUser)
         {
-            _user = (IMailAPI_NET.UserData)udUser;
+            _user = udUser;
             _folderArray = new ArrayList();
             _mbxCollection = new MailboxCollection(udUser.Name, udUser.Domain);
         }

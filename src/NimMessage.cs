@@ -324,7 +324,7 @@ namespace Priveren.Web.Mail
 			IMailAPI_NET.Mailbox mbx = new IMailAPI_NET.Mailbox();
 			StringBuilder sb = new StringBuilder("");
 			sb.AppendFormat("{0}\\{1}.mbx", _user.TopDirectory, 
-				_folder.CompareTo("INBOX") == 0? "main" : _folder.ToString());
+				_folder.CompareTo("INBOX") == 0? "main" : _folder);
 			mbx.FullPath = sb.ToString();
 
 			_mbxMessage = mbx.GetMessage(_uid, true);
@@ -392,7 +392,7 @@ namespace Priveren.Web.Mail
 			_entity = _message;
 				
 			// get head string
-				_header = ((Hunny.Mime.Headers)_entity.Headers).ToString();
+				_header = _entity.Headers.ToString();
 			// get message date
 			Date = NimHelper.ConvertHunnyDateTimeToDateTime(_entity.Headers.Date).ToLocalTime();
 
@@ -923,7 +923,7 @@ namespace Priveren.Web.Mail
 				catch(Exception) {}
 
 				if(attName.Length == 0) {
-					attName = ((Message)part.Body.Message).Headers.Subject.Text.ToString().Replace(' ', '_');
+					attName = part.Body.Message.Headers.Subject.Text.ToString().Replace(' ', '_');
 					if(attName.Length == 0)
 					{
 						attName = "att";
@@ -991,7 +991,7 @@ namespace Priveren.Web.Mail
 				{
 					StringBuilder sb = new StringBuilder("");
 					sb.AppendFormat("{0}\\{1}.mbx", _user.TopDirectory, 
-						_folder.CompareTo("INBOX") == 0? "main" : _folder.ToString());
+						_folder.CompareTo("INBOX") == 0? "main" : _folder);
 
 					IMailAPI_NET.Mailbox mbx = new IMailAPI_NET.Mailbox(sb.ToString());
 
@@ -1159,14 +1159,14 @@ namespace Priveren.Web.Mail
 		{
 			get
 			{
-				StringBuilder frm = new StringBuilder("");
+				StringBuilder addresses = new StringBuilder("");
 
 				for(int i = 0; i < _to.Count; i++)
 				{
 					// seperate with ; if we already have one in the list
 					if(i > 0)
 					{
-						frm.Append("; ");
+						addresses.Append("; ");
 					}
 
 					NimAddress addr = (NimAddress)_to[i];
@@ -1175,30 +1175,30 @@ namespace Priveren.Web.Mail
 					{
 						try
 						{
-							frm.Append(Priveren.Web.Common.Utility.DecodeText(addr.DisplayName));
+							addresses.Append(Priveren.Web.Common.Utility.DecodeText(addr.DisplayName));
 						}
 						catch
 						{
-							frm.Append(addr.DisplayName);
+							addresses.Append(addr.DisplayName);
 						}											
-						frm.Append(" <");
+						addresses.Append(" <");
 					}
 
 					try
 					{
-						frm.Append(Priveren.Web.Common.Utility.DecodeText(addr.EmailAddress));
+						addresses.Append(Priveren.Web.Common.Utility.DecodeText(addr.EmailAddress));
 					}
 					catch
 					{
-						frm.Append(addr.EmailAddress);
+						addresses.Append(addr.EmailAddress);
 					}
 					if(addr.DisplayName.Length > 0)
-						frm.Append(">");
+						addresses.Append(">");
 				}
 
-				if(frm.Length > 0)
+				if(addresses.Length > 0)
 				{
-					return frm.ToString();
+					return addresses.ToString();
 				}
 
 				return "Unknown";
@@ -1503,8 +1503,7 @@ namespace Priveren.Web.Mail
 		{
 			int numFields = partHeaders.NumFields;
 			
-			int i=0;
-			for (i = numFields-1; i >= 0 ; i--)
+			for (int i = numFields-1; i >= 0 ; i--)
 			{
 				string fieldName = partHeaders.FieldAt(i).FieldName;
 
@@ -1524,8 +1523,8 @@ namespace Priveren.Web.Mail
 				String.Compare(_charset, "big5", true) == 0)
 			{
 				bp.Headers.ContentTransferEncoding.Type = "base64";
-				Base64Encoder bsttEncoder = new Base64Encoder();
-                bp.Body.String = bsttEncoder.Encode(bsText);
+				Base64Encoder btEncoder = new Base64Encoder();
+                bp.Body.String = btEncoder.Encode(bsText);
 			}
 			else
 			{
@@ -1827,7 +1826,7 @@ namespace Priveren.Web.Mail
             while (pos < endScan)
             {
                 byte ch = text[pos++];
-                if (ch == (byte)60)     // '<'
+                if (ch == LESS_THAN_SIGN)
                 {
                     ch = (byte)(text[pos++] | ((byte)32));
                     if (ch == (byte)105)    // 'i'
@@ -1839,7 +1838,7 @@ namespace Priveren.Web.Mail
                             if (ch == (byte)103)    // 'g'
                             {
                                 ch = text[pos++];
-                                if (ch == (byte)32)     // ' '
+                                if (ch == SPACE)
                                     return pos - 5;
                                 else
                                     pos--;
@@ -1863,7 +1862,7 @@ namespace Priveren.Web.Mail
             while (pos < endPos)
             {
                 byte ch = text[pos++];
-                if (ch == (byte)62)     // '>'
+                if (ch == GREATER_THAN_SIGN)
                     break;
             }
             return pos;
@@ -1885,10 +1884,10 @@ namespace Priveren.Web.Mail
                         if (ch == (byte)99)     // 'c'
                         {
                             ch = text[pos++];
-                            if (ch == (byte)61) // '='
+                            if (ch == EQUALS_SIGN)
                             {
                                 ch = text[pos++];
-                                if (ch == (byte)34) // '\"'
+                                if (ch == QUOTATION_MARK)
                                     return pos;
                                 else
                                     pos--;
@@ -1912,7 +1911,7 @@ namespace Priveren.Web.Mail
             while (pos < endPos)
             {
                 byte ch = text[pos];
-                if (ch == (byte)34) // '\"'
+                if (ch == QUOTATION_MARK)
                     break;
                 pos++;
             }
@@ -2050,7 +2049,7 @@ namespace Priveren.Web.Mail
 				if(index >= 0)
 	        		 tmpEncoding = tmpEncoding.Substring(0, index);
 
-				strEncoding = tmpEncoding.ToString();
+				strEncoding = tmpEncoding;
 
 				encType = mimeHeader.ContentTransferEncoding.AsEnum();
 			}
@@ -2078,8 +2077,8 @@ namespace Priveren.Web.Mail
     
 			string retVal;
 			string charSet = "US-ASCII";
-			if(mimeHeader.ContentType.Charset.ToString().Length > 0)
-				charSet = mimeHeader.ContentType.Charset.ToString();
+			if(mimeHeader.ContentType.Charset.Length > 0)
+				charSet = mimeHeader.ContentType.Charset;
 		byte[] btConvertedCharSet;
 		try
 		{
@@ -2543,7 +2542,7 @@ namespace Priveren.Web.Mail
 
 			if(!bIncludeHeader && mimeHeader.HasField("Content-Transfer-Encoding"))
 			{
-				string strEncoding = ((ByteString)(mimeHeader.ContentTransferEncoding.String)).ToString();
+				string strEncoding = mimeHeader.ContentTransferEncoding.String.ToString();
 				if(String.Compare(strEncoding, "base64", true) == 0)
 				{	
 					try

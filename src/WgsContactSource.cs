@@ -119,8 +119,7 @@ namespace Priveren.Web.Mail
 					cmd.Parameters.Add("LoginName", loginName.ToString());
 					cmd.ExecuteNonQuery();
 					cmd.CommandText = "select [ID] from Users where [Name] = ? and LoginName = ? and WorkgroupShareUser <> 0";
-					int iUserId = (int)cmd.ExecuteScalar();
-					userId = iUserId;
+					userId = (int)cmd.ExecuteScalar();
 				}
 				cmd.CommandText = "select count(*) from Folders where Owner = ? and ItemTable = 'Contacts'";
 				cmd.Parameters.Clear();
